@@ -8,13 +8,11 @@ namespace BUTIL
     public class ArgumentDescriptor
     {
         public String Name;
-        public String Description;
         public bool Optional;
 
         public ArgumentDescriptor(String name, String description, bool optional)
         {
             Name = name;
-            Description = description;
             Optional = optional;
         }
 

@@ -139,7 +139,7 @@ namespace HOPE.Types
 
         public override String ToString()
         {
-            return (values == null) ? "" : String.Join(", ", (Object[])values);
+            return String.Join(", ", (Object[])values);
         }
     }
 

@@ -23,7 +23,7 @@ namespace HOPE.Util
             section.TryGetValue("ServiceToken", out ServiceToken);
         }
 
-        // The key=value lines of one [section] of an ini file; hope.ini in the current folder when filename is empty.
+        // One [section] of an ini file; hope.ini when filename is empty.
         internal static Dictionary<String, String> ReadSection(String filename, String name)
         {
             Dictionary<String, String> values = new Dictionary<String, String>();
@@ -64,8 +64,7 @@ namespace HOPE.Util
         }
     }
 
-    // Calls a HOPE service: each call POSTs {"method": name, "args": [..]} and reads the JSON of the return value,
-    // or an error status whose body is the message.
+    // POSTs {"method": name, "args": [..]}; the reply is the JSON of the return value, or an error message.
     public class Proxy : DispatchProxy
     {
         public static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions() { IncludeFields = true };

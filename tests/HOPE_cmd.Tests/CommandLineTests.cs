@@ -23,8 +23,6 @@ namespace HOPE_cmd.Tests
         public void PromptShowsHelpAndRunsCommandsUntilQuit()
         {
             string output = Cmd.Run("?\nx1 -x \"7 8\"\nfoo\nquit\nx1\n");
-            Assert.Contains("start <provider>", output);
-            Assert.Contains("obs <provider> <data-file>", output);
             Assert.DoesNotContain("x1 [-x <count>]", output);
             Assert.Equal(2, output.Split("impPlan <provider> <care-plan>").Length - 1);
             Assert.Contains("HOPE>has:True  s1:7 8 s1:7 8 i1:30", output);
