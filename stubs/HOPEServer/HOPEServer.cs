@@ -112,7 +112,7 @@ namespace HOPEServer
 
         public void BackupProvider(Context ctx, bool incremental)
         {
-            SetState(ctx, Backups, incremental ? "incremental" : "full");
+            SetState(ctx, Backups, incremental ? "incremental backup" : "full backup");
         }
 
         public Patient LookupByIdentifier(Context ctx, Identifier identifier)

@@ -31,9 +31,9 @@ namespace HOPE_cmd.Tests
         public void BackupIsFullOrIncremental()
         {
             Cmd.Run("", "backup", "p2");
-            Assert.Equal("full", Cmd.Server.Backups["p2"]);
+            Assert.Equal("full backup", Cmd.Server.Backups["p2"]);
             Cmd.Run("", "backup", "p2", "-inc");
-            Assert.Equal("incremental", Cmd.Server.Backups["p2"]);
+            Assert.Equal("incremental backup", Cmd.Server.Backups["p2"]);
         }
 
         [Fact]
