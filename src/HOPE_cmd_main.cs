@@ -73,22 +73,19 @@ namespace HOPE_cmd
 
         static private void TryInitActivityServer()
         {
-            IActivityServer svr = ActivityServer;
-            if (svr == null)
+            if (ActivityServer == null)
                 ActivityServer = Proxy.CreateProxy<IActivityServer>(ProxyMgr.ToUrl(UrlRoot, "ActivityServer"), null, 600);
         }
 
         static private void TryInitRepositoryServer()
         {
-            IRepositoryServer svr = RepositoryServer;
-            if (svr == null)
+            if (RepositoryServer == null)
                 RepositoryServer = Proxy.CreateProxy<IRepositoryServer>(ProxyMgr.ToUrl(UrlRoot, "RepositoryServer"), null, 600);
         }
 
         static private void TryPatientRegisterServer()
         {
-            IPatientRegisterServer svr = PatientRegisterServer;
-            if (svr == null)
+            if (PatientRegisterServer == null)
                 PatientRegisterServer = Proxy.CreateProxy<IPatientRegisterServer>(ProxyMgr.ToUrl(UrlRoot, "PatientRegisterServer"), null, 600);
         }
 
@@ -96,7 +93,6 @@ namespace HOPE_cmd
         {
             try
             {
-                List<String> providers = new List<string>();
                 CommandHandler.AddCommand(new PingCommand());
                 CommandHandler.AddCommand(new ProvidersCommand());
                 CommandHandler.AddCommand(new StartCommand());
@@ -157,7 +153,7 @@ namespace HOPE_cmd
 
             public override void Action(string[] commandline)
             {
-                HOPEClient client = TryServiceConnect();
+                TryServiceConnect();
                 SiteServer.Ping();
                 BTimer timer = BTimer.Start;
                 String result = SiteServer.Ping();
@@ -175,7 +171,7 @@ namespace HOPE_cmd
 
             public override void Action(string[] commandline)
             {
-                HOPEClient client = TryServiceConnect();
+                TryServiceConnect();
                 CodeSystem providers = SiteServer.GetProviders();
                 if ((providers != null) && (providers.concepts != null))
                 {
@@ -203,8 +199,7 @@ namespace HOPE_cmd
 
                 if (filename != null)
                 {
-                    Object item = XMLUtil.ReadXMLFile(filename, typeof(CarePlan));
-                    var plan = item as CarePlan;
+                    var plan = XMLUtil.ReadXMLFile(filename, typeof(CarePlan)) as CarePlan;
                     if (plan != null)
                     {
                         Activity[] acts = plan.activities;
@@ -373,7 +368,7 @@ namespace HOPE_cmd
                                             start = new Time() { value = d },
                                         };
                                         var actRef = ActivityServer.SaveActivity(client.GetCtx(patient), null, measureWeight);
-                                        var obsRes = ActivityServer.SaveOutcome(client.GetCtx(patient), actRef, obs);
+                                        ActivityServer.SaveOutcome(client.GetCtx(patient), actRef, obs);
                                         nSaved++;
                                         Console.WriteLine(String.Format("Saved for {0} {1} {2}", subject_id, obs.code, obs));
                                     }
@@ -399,7 +394,7 @@ namespace HOPE_cmd
 
             public override void Action(string[] commandline)
             {
-                var x = TryServiceConnect();
+                TryServiceConnect();
 
                 String providerID = getSafe(1, commandline, "");
                 String userID = getSafe(2, commandline, "");
