@@ -349,10 +349,10 @@ namespace HOPE_cmd
                                             Decimal d1;
                                             if ((!String.IsNullOrEmpty(value_code)) && (Decimal.TryParse(pm["value"+suffix, i], out d1)))
                                             {
-                                                v = new ObservationQuantity(null, null)
+                                                v = new ObservationQuantity()
                                                 {
                                                     code = new Code(value_code),
-                                                    value = new Quantity(Decimal.Zero, null)
+                                                    value = new Quantity()
                                                     {
                                                         code = new Code(unit_code),
                                                         value = d1

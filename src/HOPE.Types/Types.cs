@@ -153,14 +153,6 @@ namespace HOPE.Types
     {
         public Quantity value;
 
-        public ObservationQuantity() { }
-
-        public ObservationQuantity(Code code, Quantity value)
-        {
-            this.code = code;
-            this.value = value;
-        }
-
         public override String ToString()
         {
             return code + "=" + value.value + " " + value.code;
@@ -171,13 +163,5 @@ namespace HOPE.Types
     {
         public Decimal value;
         public Code code;
-
-        public Quantity() { }
-
-        public Quantity(Decimal value, Code code)
-        {
-            this.value = value;
-            this.code = code;
-        }
     }
 }
