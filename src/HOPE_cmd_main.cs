@@ -83,7 +83,7 @@ namespace HOPE_cmd
                 RepositoryServer = Proxy.CreateProxy<IRepositoryServer>(ProxyMgr.ToUrl(UrlRoot, "RepositoryServer"), null, 600);
         }
 
-        static private void TryPatientRegisterServer()
+        static private void TryInitPatientRegisterServer()
         {
             if (PatientRegisterServer == null)
                 PatientRegisterServer = Proxy.CreateProxy<IPatientRegisterServer>(ProxyMgr.ToUrl(UrlRoot, "PatientRegisterServer"), null, 600);
@@ -301,7 +301,7 @@ namespace HOPE_cmd
                 HOPEClient client = TryServiceConnect(providerID);
                 TryInitActivityServer();
                 TryInitRepositoryServer();
-                TryPatientRegisterServer();
+                TryInitPatientRegisterServer();
 
                 int nSaved = 0;
 
