@@ -101,7 +101,7 @@ namespace HOPE_cmd
                 CommandHandler.AddCommand(new BackupCommand());
                 CommandHandler.AddCommand(new ImportTemplateCommand());
                 CommandHandler.AddCommand(new EnterObservationDataCommand());
-                CommandHandler.AddCommand(new BUTIL.HelpCommand("?", "Show help"));
+                CommandHandler.AddCommand(new HelpCommand("?", "Show help"));
 
                 CommandHandler.AddCommand(new SwitchTestCommand(false));
                 CommandHandler.AddCommand(new GetTokenCommand(false));
@@ -139,7 +139,7 @@ namespace HOPE_cmd
                 String s1 = x1_switch.getSwitch(commandline);
                 String s2 = x1_switch.getSwitch(commandline, "20");
                 int i1 = x1_switch.getSwitchInt(commandline, 30);
-                System.Console.WriteLine(string.Format("has:{0}  s1:{1} s1:{2} i1:{3}",
+                Console.WriteLine(string.Format("has:{0}  s1:{1} s1:{2} i1:{3}",
                     has, s1, s2, i1));
             }
         }
@@ -176,7 +176,7 @@ namespace HOPE_cmd
                 if ((providers != null) && (providers.concepts != null))
                 {
                     foreach (CodeableConcept cc in providers.concepts)
-                        System.Console.WriteLine(cc.coding.code + " (" + cc.text + ")");
+                        Console.WriteLine(cc.coding.code + " (" + cc.text + ")");
                 }
             }
         }
@@ -336,7 +336,7 @@ namespace HOPE_cmd
                                                 code = new Code(observation_code),
                                                 effective = d,
                                                 status = Observation.Status.final,
-                                                subject = patient.ToRef<HOPE.Types.PatientRef>(),
+                                                subject = patient.ToRef<PatientRef>(),
                                                 values = new ObservationValue[] { },
                                             };
                                         }
